@@ -293,13 +293,13 @@ namespace Thorlabs.MCM301.Plugin.Model
                     if (result == 0)
                     {
                         // A linear unit is accepted if it is any defined enum value. A rotation
-                        // unit must also lie between Degrees and Rotations.
+                        // unit must also lie between Radian and Rotations.
                         if (Enum.IsDefined(typeof(ObjectModel.Units), (int) unitInfo[0]))
                         {
                             linearUnit = (ObjectModel.Units) unitInfo[0];
                         }
 
-                        if (unitInfo[1] >= (byte) ObjectModel.Units.Degrees &&
+                        if (unitInfo[1] >= (byte) ObjectModel.Units.Radian &&
                             unitInfo[1] <= (byte) ObjectModel.Units.Rotations &&
                             Enum.IsDefined(typeof(ObjectModel.Units), (int) unitInfo[1]))
                         {

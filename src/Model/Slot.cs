@@ -986,15 +986,25 @@ namespace Thorlabs.MCM301.Plugin.Model
             if (srcUnit <= Units.um && targetUnit <= Units.um)
             {  // convert linear or rotaion seperately
                 // A Units.um value is treated as a count. It is multiplied by nm_per_count and
-                // then stepped from Units.m, so every linear conversion out of um depends on
-                // nm_per_count being set.
+                // then stepped from Units.nm, so every linear conversion out of um depends on
+                // nm_per_count being set. Inch and Microinch are not powers of ten of a
+                // nanometre, so they are also brought to and from Units.nm by their own factor.
                 if (srcUnit == Units.um)
                 {
                     src = src * this.nm_per_count;
-                    srcUnit = Units.m;
+                    srcUnit = Units.nm;
+                }
+                else if (srcUnit == Units.Inch || srcUnit == Units.Microinch)
+                {
+                    src = src * NanometresPerInchUnit(srcUnit);
+                    srcUnit = Units.nm;
                 }
 
                 double result = 0;
+                if (targetUnit == Units.Inch || targetUnit == Units.Microinch)
+                {
+                    return Converter(src, srcUnit, Units.nm) / NanometresPerInchUnit(targetUnit);
+                }
                 if (targetUnit != Units.um)
                 {
                     int i_unit_diff = Math.Abs(targetUnit - srcUnit);
@@ -1023,30 +1033,40 @@ namespace Thorlabs.MCM301.Plugin.Model
                 }
                 else
                 {
-                    // A conversion into Units.um first brings the value to Units.m and then
+                    // A conversion into Units.um first brings the value to Units.nm and then
                     // divides it by nm_per_count. While nm_per_count is still 0, SaveDivide makes
                     // the result 0 instead of infinity, so a step size or target converted then is
                     // sent to the device as 0.
-                    result = Converter(src, srcUnit, Units.m);
+                    result = Converter(src, srcUnit, Units.nm);
                     return SaveDivide(result, this.nm_per_count);
                 }
             }
             else if (srcUnit >= Units.rad && targetUnit >= Units.rad)
             {
-                // Rotation goes through one intermediate value: the first switch maps the source
-                // onto it and the second maps it onto the target. Units.urad passes through
-                // nm_per_count the way Units.um does, and Units.nrad differs from the intermediate
-                // by a factor of 1000.
+                // Rotation goes through one intermediate value in microradians: the first switch
+                // maps the source onto it and the second maps it onto the target. Units.urad
+                // passes through nm_per_count the way Units.um does, and Units.nrad differs from
+                // the intermediate by a factor of 1000.
                 switch (srcUnit)
                 {
                     case Units.rad:
                         {
-                            src = src;
+                            src = src * 1000000.0;
                             break;
                         }
                     case Units.deg:
                         {
-                            src = src * 57.2957795130823208767981548141052;
+                            src = src * MicroradiansPerDegree;
+                            break;
+                        }
+                    case Units.Arcminute:
+                        {
+                            src = src * MicroradiansPerDegree / 60.0;
+                            break;
+                        }
+                    case Units.Rotations:
+                        {
+                            src = src * MicroradiansPerDegree * 360.0;
                             break;
                         }
                     case Units.urad:
@@ -1067,12 +1087,22 @@ namespace Thorlabs.MCM301.Plugin.Model
                 {
                     case Units.rad:
                         {
-                            src = src;
+                            src = src / 1000000.0;
                             break;
                         }
                     case Units.deg:
                         {
-                            src = src * 0.0174532925199432957692369076848861;
+                            src = src / MicroradiansPerDegree;
+                            break;
+                        }
+                    case Units.Arcminute:
+                        {
+                            src = src / MicroradiansPerDegree * 60.0;
+                            break;
+                        }
+                    case Units.Rotations:
+                        {
+                            src = src / MicroradiansPerDegree / 360.0;
                             break;
                         }
                     case Units.urad:
@@ -1093,6 +1123,16 @@ namespace Thorlabs.MCM301.Plugin.Model
             }
             else
                 throw new NotSupportedException("The source unit and target unit must be both linear or both rotation.");
+        }
+
+        const double MicroradiansPerDegree = 17453.2925199432957692369076848861;
+
+        /// <summary>
+        /// An inch is 25.4 mm, a microinch 25.4 nm.
+        /// </summary>
+        private static double NanometresPerInchUnit(Units unit)
+        {
+            return unit == Units.Inch ? 25400000.0 : 25.4;
         }
 
         /// <summary>

@@ -8,9 +8,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using Thorlabs.MCM301.Plugin.Localization;
 using Thorlabs.MCM301.Plugin.Model;
 using Thorlabs.MCM301.Shared.CustomEnum;
 using Thorlabs.MCM301.Shared.Event;
+using Thorlabs.MCM301.Shared.Localization;
 using Thorlabs.MCM301.Shared.ObjectModel;
 using Unit = Thorlabs.MCM301.Shared.ObjectModel.Units;
 
@@ -66,6 +68,15 @@ namespace Thorlabs.MCM301.Plugin.ViewModel
             regionManager.Regions[regionName].Add(normalSettingViewModel);
             // Removed in Destroy. While subscribed, the controller keeps calling into this region.
             controller.PoolingExecute += QuerySettingInfo;
+            PluginLocalizationService.LanguageChangedEvent += PluginLocalizationService_LanguageChangedEvent;
+        }
+
+        private void PluginLocalizationService_LanguageChangedEvent(object sender, LanguageChangedEventArgs e)
+        {
+            foreach (var view in regionManager.Regions[regionName].Views.OfType<SettingViewModel>())
+            {
+                view.LanguageChanged();
+            }
         }
         /// <summary>
         /// Region edits go through the dispatcher, so this can run on the polling thread.
@@ -102,7 +113,7 @@ namespace Thorlabs.MCM301.Plugin.ViewModel
                 // The loop runs backwards so that RemoveAt does not skip elements.
                 for (int i = adapterList.Count - 1; i >= 0; i--)
                 {
-                    if (adapterList[i].JoystickTypes==Model.JoystickTypes.Invalid)
+                    if (adapterList[i].JoystickTypes==Model.JoystickTypes.UnknownJoystick)
                     {
                         adapterList.RemoveAt(i);
                     }
@@ -230,6 +241,7 @@ namespace Thorlabs.MCM301.Plugin.ViewModel
         public void Destroy()
         {
             controller.PoolingExecute -= QuerySettingInfo;
+            PluginLocalizationService.LanguageChangedEvent -= PluginLocalizationService_LanguageChangedEvent;
         }
         /// <summary>
         /// Linear and rotation units index separate lists, 0 to 5 and 0 to 2. Any other unit gives
