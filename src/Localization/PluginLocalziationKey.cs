@@ -16,7 +16,6 @@ namespace Thorlabs.MCM301.Plugin.Localization
         None,
         SoftwareLimitTooltip,
         HardwareLimitTooltip,
-        HomeFailedTooltip,
-        NotHomedTooltip
+        HomeFailedTooltip
     }
 }

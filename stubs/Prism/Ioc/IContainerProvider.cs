@@ -14,8 +14,6 @@ namespace Prism.Ioc
         /// Resolves T, using each given instance for the constructor arguments of its type.
         /// </summary>
         T Resolve<T>(params (Type Type, object Instance)[] parameters);
-
-        object Resolve(Type type);
     }
 
     /// <summary>
@@ -28,7 +26,5 @@ namespace Prism.Ioc
         void RegisterSingleton<TFrom, TTo>() where TTo : TFrom;
 
         void RegisterSingleton<T>();
-
-        void Register<TFrom, TTo>() where TTo : TFrom;
     }
 }

@@ -27,14 +27,10 @@ namespace Prism.Ioc
             return container.Resolve<T>(parameters.Select(p => (ResolverOverride)new DependencyOverride(p.Type, p.Instance)).ToArray());
         }
 
-        public object Resolve(Type type) => container.Resolve(type);
-
         public void RegisterInstance<T>(T instance) => container.RegisterInstance(instance);
 
         public void RegisterSingleton<TFrom, TTo>() where TTo : TFrom => container.RegisterSingleton<TFrom, TTo>();
 
         public void RegisterSingleton<T>() => container.RegisterSingleton<T>();
-
-        public void Register<TFrom, TTo>() where TTo : TFrom => container.RegisterType<TFrom, TTo>();
     }
 }

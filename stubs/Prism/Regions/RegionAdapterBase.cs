@@ -30,10 +30,7 @@ namespace Prism.Regions
     {
         protected RegionAdapterBase(IRegionBehaviorFactory regionBehaviorFactory)
         {
-            RegionBehaviorFactory = regionBehaviorFactory;
         }
-
-        public IRegionBehaviorFactory RegionBehaviorFactory { get; }
 
         /// <summary>
         /// Creates the region, names it and adapts it to the control.

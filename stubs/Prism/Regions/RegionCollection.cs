@@ -1,5 +1,4 @@
 // Stand-in for the Prism library, written from this project's callers.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Prism.Regions
@@ -7,7 +6,7 @@ namespace Prism.Regions
     /// <summary>
     /// The regions of a region manager, by name.
     /// </summary>
-    public interface IRegionCollection : IEnumerable<IRegion>
+    public interface IRegionCollection
     {
         /// <summary>
         /// The region of that name; throws KeyNotFoundException when there is none.
@@ -67,15 +66,5 @@ namespace Prism.Regions
                 regions.Add(regionName, region);
             }
         }
-
-        public IEnumerator<IRegion> GetEnumerator()
-        {
-            lock (regions)
-            {
-                return new List<IRegion>(regions.Values).GetEnumerator();
-            }
-        }
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
