@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -30,7 +30,7 @@ namespace Thorlabs.MCM301.Example
     {
         private static IEventAggregator eventAggregator;
         private static readonly CommonServices commonServices = new CommonServices();
-        private static readonly List<DeviceDetail> devices = new List<DeviceDetail>();
+        private static readonly ObservableCollection<DeviceDetail> devices = new ObservableCollection<DeviceDetail>();
         private static string language = "en-US";
 
         [STAThread]
@@ -89,7 +89,13 @@ namespace Thorlabs.MCM301.Example
                 ConnectListedControllers();
                 selected.SelectedIndex = 0;
             };
-            window.Closing += (s, e) => devices.ForEach(device => ((MCM301PluginController)device.Plugin.GetControler()).Disconnect());
+            window.Closing += (s, e) =>
+            {
+                foreach (var device in devices)
+                {
+                    ((MCM301PluginController)device.Plugin.GetControler()).Disconnect();
+                }
+            };
             app.Run(window);
         }
 
