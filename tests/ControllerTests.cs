@@ -42,7 +42,7 @@ namespace Thorlabs.MCM301.Tests
         }
 
         [Fact]
-        public void Connect_WithoutStoredFiles_KeepsDefaultsAndIgnoresUnknownUnits()
+        public void Connect_IgnoresUnknownStoredUnitsAndFlag()
         {
             using var device = new StandInController(hdl =>
             {
@@ -70,21 +70,6 @@ namespace Thorlabs.MCM301.Tests
             Assert.Equal(LimitState.Normal, slot.LimitState);
             Assert.Null(slot.SoftwareLimitCW);
             Assert.Equal("ROTATION STAGE", device.Rotation.SlotType);
-        }
-
-        [Fact]
-        public void Polling_AfterReplug_ReadsSpeedLimitsAgain()
-        {
-            using var device = new StandInController().Polled();
-            var slot = device.Linear;
-            StandInController.WaitUntil(() => slot.JogVelocityRationTemp == 100);
-
-            MCM301CommandProvider.SetSpeedLimit(device.Hdl, 1, Shared.ParameterType.SpeedChannel.jogging_movement, 35);
-            StandInLibrary.SetPnpStatus(1, 1);
-            StandInController.WaitUntil(() => slot.DeviceStatus == ControlDeviceStatus.Disable);
-            StandInLibrary.SetPnpStatus(1, 0);
-
-            StandInController.WaitUntil(() => slot.JogVelocityRationTemp == 35);
         }
 
         [Fact]

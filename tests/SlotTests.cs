@@ -84,9 +84,15 @@ namespace Thorlabs.MCM301.Tests
 
             MCM301CommandProvider.SetSpeedLimit(device.Hdl, 1, SpeedChannel.jogging_movement, 35);
             StandInLibrary.SetPnpStatus(1, 1);
-            StandInController.WaitUntil(() => slot.DeviceStatus == ControlDeviceStatus.Disable);
-            Assert.False(slot.ChangeEnableCommand.CanExecute(null));
-            StandInLibrary.SetPnpStatus(1, 0);
+            try
+            {
+                StandInController.WaitUntil(() => slot.DeviceStatus == ControlDeviceStatus.Disable);
+                Assert.False(slot.ChangeEnableCommand.CanExecute(null));
+            }
+            finally
+            {
+                StandInLibrary.SetPnpStatus(1, 0);
+            }
 
             StandInController.WaitUntil(() => slot.JogVelocityRationTemp == 35 && slot.ChangeEnableCommand.CanExecute(null));
         }
