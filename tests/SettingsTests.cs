@@ -121,7 +121,7 @@ namespace Thorlabs.MCM301.Tests
         }
 
         [Fact]
-        public void Cancel_WritesNothing_Ok_Applies_BothAskToClose_OtherDevicesIgnoreIt()
+        public void Cancel_WritesNothing_Ok_AppliesInTheBackground_BothAskToClose_OtherDevicesIgnoreIt()
         {
             using var device = new StandInController(hdl => MCM301CommandProvider.SetSystemDim(hdl, 50));
             var settings = OpenSettings(device, out var region);
@@ -137,11 +137,14 @@ namespace Thorlabs.MCM301.Tests
             Assert.Equal(50, ReadDim(device.Hdl));
             Assert.True(sent[0].NeedCloseWindow && !sent[0].NeedApplySet && sent[0].GenerateSetting == null);
 
+            int? applyThread = null;
+            device.Controller.PropertyChanged += (s, e) => applyThread = Environment.CurrentManagedThreadId;
             page.Dim = 20;
             settings.OkCommand.Execute(null);
-            StandInController.WaitUntil(() => ReadDim(device.Hdl) == 20);
+            StandInController.WaitUntil(() => ReadDim(device.Hdl) == 20 && applyThread != null);
             Assert.True(sent[2].NeedCloseWindow && sent[2].NeedApplySet);
             Assert.Equal(20, device.Controller.Dim);
+            Assert.NotEqual(Environment.CurrentManagedThreadId, applyThread);
         }
 
         [Fact]
