@@ -85,8 +85,8 @@ namespace Thorlabs.MCM301.Tests
                 StandInController.WaitUntil(() => MCM301CommandProvider.GetJoystickMapInControlInfo(hdl, 1, 3, ref mapIn) == 0 && mapIn.destination_slots == 0x20);
                 Assert.False(sent.Single().NeedCloseWindow);
                 Assert.True(page.Slots.All(s => s.Persist));
-                Assert.Equal(new byte[] { 1 }, ReadFile(hdl, 152, 1));
-                Assert.Equal(new byte[] { (byte)Units.Centimetre, (byte)Units.Radian }, ReadFile(hdl, 151, 2));
+                Assert.Equal(new byte[] { 1 }, StandInController.ReadFile(hdl, 152, 1));
+                Assert.Equal(new byte[] { (byte)Units.Centimetre, (byte)Units.Radian }, StandInController.ReadFile(hdl, 151, 2));
                 byte dim = 0;
                 MCM301CommandProvider.GetSystemDim(hdl, ref dim);
                 Assert.Equal(80, dim);
@@ -224,13 +224,6 @@ namespace Thorlabs.MCM301.Tests
                 PluginLocalizationService.LanguageChangedEvent -= handler;
                 service.ChangeLanguage("en-US");
             }
-        }
-
-        private static byte[] ReadFile(int hdl, byte file, int length)
-        {
-            var data = new byte[length];
-            MCM301CommandProvider.GetEFSFileData(hdl, file, 0, length, data);
-            return data;
         }
 
         private static int ReadDim(int hdl)

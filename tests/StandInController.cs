@@ -68,6 +68,13 @@ namespace Thorlabs.MCM301.Tests
             return this;
         }
 
+        public static byte[] ReadFile(int hdl, byte file, int length)
+        {
+            var data = new byte[length];
+            MCM301CommandProvider.GetEFSFileData(hdl, file, 0, length, data);
+            return data;
+        }
+
         public static void WaitUntil(Func<bool> condition, int milliseconds = 5000)
         {
             var watch = Stopwatch.StartNew();

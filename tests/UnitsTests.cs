@@ -32,7 +32,7 @@ namespace Thorlabs.MCM301.Tests
             Assert.Equal(speed, slot.MaximumSpeed, speed * 1e-9);
             Assert.Equal(jogStep, slot.JogStepSize, jogStep * 1e-9);
             Assert.Equal(1000000, slot.Converter(slot.CurrentPosition, unit, slot.EncoderTypeUnit), 1e-3);
-            Assert.Equal((byte)unit, ReadUnitFile(device.Hdl)[0]);
+            Assert.Equal((byte)unit, StandInController.ReadFile(device.Hdl, 151, 2)[0]);
         }
 
         [Theory]
@@ -53,7 +53,7 @@ namespace Thorlabs.MCM301.Tests
             Assert.Equal(speed, slot.MaximumSpeed, speed * 1e-9);
             Assert.Equal(1000000, slot.Converter(slot.CurrentPosition, unit, slot.EncoderTypeUnit), 1e-3);
             Assert.Equal(Units.Millimetres, device.Linear.CurrentUnit);
-            Assert.Equal((byte)unit, ReadUnitFile(device.Hdl)[1]);
+            Assert.Equal((byte)unit, StandInController.ReadFile(device.Hdl, 151, 2)[1]);
         }
 
         [Fact]
@@ -70,13 +70,6 @@ namespace Thorlabs.MCM301.Tests
             device.Controller.RotationUnit = Units.Radian;
             Assert.Equal(System.Math.PI / 2, slot.TargetPosition, 1e-9);
             Assert.Throws<System.NotSupportedException>(() => slot.Converter(1, Units.Millimeter, Units.Degree));
-        }
-
-        private static byte[] ReadUnitFile(int hdl)
-        {
-            var data = new byte[2];
-            MCM301CommandProvider.GetEFSFileData(hdl, 151, 0, 2, data);
-            return data;
         }
     }
 }
