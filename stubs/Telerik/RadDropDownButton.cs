@@ -45,8 +45,10 @@ namespace Telerik.Windows.Controls
             };
             popup.SetBinding(Popup.IsOpenProperty, new Binding(nameof(IsOpen)) { Source = this, Mode = BindingMode.TwoWay });
 
-            // As a logical child of the button, the popup and the drop-down content inherit the
-            // button's DataContext, so bindings in the content reach the view model.
+            // The popup is a logical child of the button for resource lookups. Its DataContext is
+            // bound to the button's, so the drop-down content follows every DataContext change
+            // and its bindings reach the slot.
+            popup.SetBinding(FrameworkElement.DataContextProperty, new Binding(nameof(DataContext)) { Source = this });
             AddLogicalChild(popup);
         }
 
