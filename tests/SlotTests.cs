@@ -56,6 +56,15 @@ namespace Thorlabs.MCM301.Tests
 
             StandInController.WaitUntil(() => slot.ShowHomeFailedWarning);
             Assert.False(slot.Homed);
+
+            // A new Home clears the warning, and the Move toggle's stop is a stop request.
+            slot.HomeBtnCommand.Execute(null);
+            Assert.False(slot.ShowHomeFailedWarning);
+            StandInController.WaitUntil(() => slot.Homing && slot.StageStatus == StageStatus.HomingOrMoving);
+            slot.StartRunCommand.Execute(null);
+            StandInController.WaitUntil(() => !slot.Homing && slot.StageStatus == StageStatus.Idle);
+            Assert.False(slot.Homed);
+            Assert.False(slot.ShowHomeFailedWarning);
         }
 
         [Fact]

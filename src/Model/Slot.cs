@@ -887,16 +887,17 @@ namespace Thorlabs.MCM301.Plugin.Model
 
         void HomeBtnCommandExecute()
         {
+            this.ShowHomeFailedWarning = false;
             MCM301CommandProvider.Home(this.hdl, this.slotID);
         }
 
         void StartRunCommandExecute()
         {
-            // The same command toggles: it stops a moving stage and otherwise starts the absolute
-            // move.
+            // The same command toggles: it stops a moving stage as Stop does and otherwise starts
+            // the absolute move.
             if (this.stageStatus == StageStatus.Moving)
             {
-                MCM301CommandProvider.Stop(this.hdl, this.slotID);
+                this.StopCommandExecute();
             }
             else
             {
