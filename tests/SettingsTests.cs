@@ -212,6 +212,7 @@ namespace Thorlabs.MCM301.Tests
                 service.ChangeLanguage("fr-FR");
                 Assert.Equal(new[] { "zh-CN" }, raised);
                 Assert.Equal("无", page.EffectiveJoysticks[0].Slots[3].SlotName);
+                Assert.Equal("无", new OptionalJoystickSettingViewModel(QueryJoysticks(device)[0]).EffectiveJoysticks[0].Slots[3].SlotName);
                 Assert.Equal("确认", service.GetLocalizationString(PluginLocalziationKey.Confirm));
 
                 settings.Destroy();

@@ -128,7 +128,7 @@ namespace Thorlabs.MCM301.Plugin.ViewModel
                 }
                 // The None entry has id 0. It must stay at index 3, because LanguageChanged and
                 // the else branch below find it by position.
-                joyStick.Slots.Add(new JoyStickControlSettingViewModel.SlotInfo(0) { SlotName = "None" });
+                joyStick.Slots.Add(new JoyStickControlSettingViewModel.SlotInfo(0) { SlotName = PluginLocalizationService.GetInstance().GetLocalizationString<PluginLocalziationKey>(PluginLocalziationKey.None) });
                 joyStick.Reversed = item.Key.Reverse;
                 joyStick.Speed = item.Key.Speed;
                 // If several bits are set, the lowest slot wins. If none of the three bits is set,
