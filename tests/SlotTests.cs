@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Thorlabs.MCM301.Plugin.Model;
 using Thorlabs.MCM301.Shared.CustomEnum;
 using Thorlabs.MCM301.Shared.ParameterType;
@@ -23,13 +24,18 @@ namespace Thorlabs.MCM301.Tests
 
             slot.HomeBtnCommand.Execute(null);
             StandInController.WaitUntil(() => slot.Homing);
-            StandInController.WaitUntil(() => slot.Homed && !slot.Homing && slot.EncoderCount == 0);
+            StandInController.WaitUntil(() => slot.Homed && !slot.Homing && slot.EncoderCount == 0 && slot.StageStatus == StageStatus.Idle);
             Assert.False(slot.ShowHomeFailedWarning);
 
+            // Set Zero is re-queried as the stage starts and ends a move.
+            int setZeroRequeried = 0;
+            slot.SetZeroCommand.CanExecuteChanged += (_, _) => Interlocked.Increment(ref setZeroRequeried);
             slot.TargetPosition = 15;
             slot.StartRunCommand.Execute(null);
-            StandInController.WaitUntil(() => slot.IsMovingForward && slot.StageStatus == StageStatus.Moving);
-            StandInController.WaitUntil(() => slot.StageStatus == StageStatus.Idle && slot.EncoderCount == 1500000);
+            StandInController.WaitUntil(() => slot.IsMovingForward && slot.StageStatus == StageStatus.Moving && Volatile.Read(ref setZeroRequeried) >= 1);
+            Assert.False(slot.SetZeroCommand.CanExecute(null));
+            StandInController.WaitUntil(() => slot.StageStatus == StageStatus.Idle && slot.EncoderCount == 1500000 && Volatile.Read(ref setZeroRequeried) >= 2);
+            Assert.True(slot.SetZeroCommand.CanExecute(null));
 
             slot.MoveAdjustRightCommand.Execute(null);
             StandInController.WaitUntil(() => slot.EncoderCount == 1600000);

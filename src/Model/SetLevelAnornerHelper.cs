@@ -36,9 +36,37 @@ namespace Thorlabs.MCM301.Plugin.Model
         {
             if (d is UIElement element)
             {
+                var adornerLayer = AdornerLayer.GetAdornerLayer(element);
+
+                // A level set in markup arrives before the element is in a visual tree, so the
+                // adorner is added once the element has loaded.
+                if (adornerLayer == null)
+                {
+                    if (element is FrameworkElement frameworkElement)
+                    {
+                        RoutedEventHandler loaded = null;
+                        loaded = (_, _) =>
+                        {
+                            frameworkElement.Loaded -= loaded;
+                            SetLevelProperyChangedCallback(d, e);
+                        };
+                        frameworkElement.Loaded += loaded;
+                    }
+                    return;
+                }
+
+                // The adorner of the previous level is replaced, not stacked.
+                foreach (var adorner in adornerLayer.GetAdorners(element) ?? Array.Empty<Adorner>())
+                {
+                    if (adorner is SetLevelAnornerHelper)
+                    {
+                        adornerLayer.Remove(adorner);
+                    }
+                }
+
                 // The adorner keeps the level it is built with, so it is created from the value
                 // read back after the change.
-                AdornerLayer.GetAdornerLayer(element).Add(new SetLevelAnornerHelper(element, GetSetLevel(d)));
+                adornerLayer.Add(new SetLevelAnornerHelper(element, GetSetLevel(d)));
             }
         }
 

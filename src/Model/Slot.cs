@@ -228,7 +228,14 @@ namespace Thorlabs.MCM301.Plugin.Model
         public StageStatus StageStatus
         {
             get { return this.stageStatus; }
-            set { this.SetProperty(ref this.stageStatus, value); }
+            set
+            {
+                // Set Zero is refused while the stage moves, so it is re-queried on each change.
+                if (this.SetProperty(ref this.stageStatus, value))
+                {
+                    this.SetZeroCommand.RaiseCanExecuteChanged();
+                }
+            }
         }
 
         ControlStatus controlStatus;
