@@ -82,7 +82,7 @@ namespace Thorlabs.MCM301.Tests
 
                 int hdl = device.Hdl;
                 var mapIn = new JoystickMapInStruct();
-                StandInController.WaitUntil(() => MCM301CommandProvider.GetJoystickMapInControlInfo(hdl, 1, 3, ref mapIn) == 0 && mapIn.destination_slots == 0x20);
+                StandInController.WaitUntil(() => StandInLibrary.GetEepromJoystickMapIn(1, 3, ref mapIn) == 0 && mapIn.destination_slots == 0x20);
                 Assert.False(sent.Single().NeedCloseWindow);
                 Assert.True(page.Slots.All(s => s.Persist));
                 Assert.Equal(new byte[] { 1 }, StandInController.ReadFile(hdl, 152, 1));

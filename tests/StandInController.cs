@@ -108,11 +108,15 @@ namespace Thorlabs.MCM301.Tests
     }
 
     /// <summary>
-    /// The stand-in's own control of the device: plugging a stage in or out of a slot.
+    /// The stand-in's own control of the device: plugging a stage in or out of a slot, and reading
+    /// a stored joystick mapping.
     /// </summary>
     internal static class StandInLibrary
     {
         [DllImport("MCM301Lib", EntryPoint = "StandInSetPnpStatus")]
         public static extern int SetPnpStatus(byte slot, uint status);
+
+        [DllImport("MCM301Lib", EntryPoint = "StandInGetEepromJoystickMapIn")]
+        public static extern int GetEepromJoystickMapIn(byte port, byte index, ref JoystickMapInStruct info);
     }
 }

@@ -594,3 +594,13 @@ EXPORT int StandInSetPnpStatus(uint8_t slot, uint32_t status)
     slots[slot - 1].pnp = status;
     return leave(0);
 }
+
+/* Not part of the native library either: reads the stored (EEPROM) mapping of an input control, which the tests wait
+   on to know that a save has reached the controller before they power it off and on. */
+EXPORT int StandInGetEepromJoystickMapIn(uint8_t port, uint8_t index, JoystickMapInStruct *info)
+{
+    if (!joystick_control(port, 0, index)) return ERR_ARG;
+    pthread_mutex_lock(&lock);
+    *info = eeprom_in[port][index];
+    return leave(0);
+}
