@@ -247,7 +247,7 @@ namespace Thorlabs.MCM301.Plugin.Model
 
         #region Pub/Sub
 
-        public event Action PoolingExecute;
+        public event Action PollingExecute;
 
         #endregion
 
@@ -404,7 +404,7 @@ namespace Thorlabs.MCM301.Plugin.Model
             }
 
             // Started last, so Slots and all subscriptions exist before the first poll.
-            Task.Factory.StartNew(Pooling, TaskCreationOptions.LongRunning);
+            Task.Factory.StartNew(Polling, TaskCreationOptions.LongRunning);
 
             LogHelper.Info(deviceDetail.SerialNumber, $"{deviceDetail.SerialNumber} connected");
         }
@@ -429,7 +429,7 @@ namespace Thorlabs.MCM301.Plugin.Model
         /// Polls every slot about every 200 ms on its own thread. It exits only after a non-zero
         /// error state, when it disconnects the device.
         /// </summary>
-        private void Pooling()
+        private void Polling()
         {
             while (true)
             {
@@ -594,7 +594,7 @@ namespace Thorlabs.MCM301.Plugin.Model
 
 
                 // Handlers run on the polling thread, not the UI thread.
-                PoolingExecute?.Invoke();
+                PollingExecute?.Invoke();
                 Thread.Sleep(200);
 
             }

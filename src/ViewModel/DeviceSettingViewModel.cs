@@ -67,7 +67,7 @@ namespace Thorlabs.MCM301.Plugin.ViewModel
             // it at index 0.
             regionManager.Regions[regionName].Add(normalSettingViewModel);
             // Removed in Destroy. While subscribed, the controller keeps calling into this region.
-            controller.PoolingExecute += QuerySettingInfo;
+            controller.PollingExecute += QuerySettingInfo;
             PluginLocalizationService.LanguageChangedEvent += PluginLocalizationService_LanguageChangedEvent;
         }
 
@@ -240,7 +240,7 @@ namespace Thorlabs.MCM301.Plugin.ViewModel
 
         public void Destroy()
         {
-            controller.PoolingExecute -= QuerySettingInfo;
+            controller.PollingExecute -= QuerySettingInfo;
             PluginLocalizationService.LanguageChangedEvent -= PluginLocalizationService_LanguageChangedEvent;
         }
         /// <summary>
