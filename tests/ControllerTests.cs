@@ -33,7 +33,7 @@ namespace Thorlabs.MCM301.Tests
             Assert.Equal(Units.Radian, controller.RotationUnit);
             Assert.True(controller.NeedToSaveEEPROM);
             Assert.Equal("7.1.0", controller.FirmwareVersion);
-            Assert.Equal("1.3", controller.CPIDVersion);
+            Assert.Equal("1.3", controller.CPLDVersion);
             Assert.Equal("6.5", controller.LUTVersion);
             Assert.Equal("7.1.0", controller.PackageVersion);
             Assert.Equal(50, controller.Dim);

@@ -91,7 +91,7 @@ namespace Thorlabs.MCM301.Plugin.Model
 
         private char[] firmwareVersionSource { get; }
 
-        private char[] cpidVersionSource { get; }
+        private char[] cpldVersionSource { get; }
 
         private char[] lutVersionSource { get; }
         
@@ -182,7 +182,7 @@ namespace Thorlabs.MCM301.Plugin.Model
         /// </summary>
         public string FirmwareVersion => $"{(int)firmwareVersionSource[2]}.{(int)firmwareVersionSource[1]}.{(int)firmwareVersionSource[0]}";
 
-        public string CPIDVersion => $"{(int)cpidVersionSource[0]}.{(int)cpidVersionSource[1]}";
+        public string CPLDVersion => $"{(int)cpldVersionSource[0]}.{(int)cpldVersionSource[1]}";
 
         public string LUTVersion => $"{(int)lutVersionSource[0]}.{(int)lutVersionSource[1]}";
 
@@ -195,7 +195,7 @@ namespace Thorlabs.MCM301.Plugin.Model
         {
             get
             {
-                if (firmwareVersionSource.Length != 3 || cpidVersionSource.Length != 2 || lutVersionSource.Length != 2)
+                if (firmwareVersionSource.Length != 3 || cpldVersionSource.Length != 2 || lutVersionSource.Length != 2)
                 {
                     return null;
                 }
@@ -203,7 +203,7 @@ namespace Thorlabs.MCM301.Plugin.Model
                 // Reversed so index 0 is the major part, matching the CPLD and LUT order.
                 char[] reverse = firmwareVersionSource.Reverse().ToArray();
                 var firmwareVersion = CharArrayToIntArray(reverse);
-                var cpldVersion = CharArrayToIntArray(cpidVersionSource);
+                var cpldVersion = CharArrayToIntArray(cpldVersionSource);
                 var lutVersion = CharArrayToIntArray(lutVersionSource);
 
                 if (firmwareVersion == null && cpldVersion == null && lutVersion == null)
@@ -267,7 +267,7 @@ namespace Thorlabs.MCM301.Plugin.Model
             rotationUnit = default_rotation_unit;
 
             firmwareVersionSource = new char[3];
-            cpidVersionSource = new char[2];
+            cpldVersionSource = new char[2];
             lutVersionSource = new char[2];
             needToSaveEEPROM = false;
 
@@ -364,12 +364,12 @@ namespace Thorlabs.MCM301.Plugin.Model
             }
 
             byte[] firmwareReadSource = new byte[3];
-            byte[] cpidReadSource = new byte[2];
-            result = MCM301CommandProvider.GetHardwareInfo(hDeviceSerialNumber, firmwareReadSource, 3, cpidReadSource, 2);
+            byte[] cpldReadSource = new byte[2];
+            result = MCM301CommandProvider.GetHardwareInfo(hDeviceSerialNumber, firmwareReadSource, 3, cpldReadSource, 2);
             if (result == 0)
             {
                 firmwareReadSource.CopyTo(firmwareVersionSource, 0);
-                cpidReadSource.CopyTo(cpidVersionSource, 0);
+                cpldReadSource.CopyTo(cpldVersionSource, 0);
             }
 
             // Must come after GetHardwareInfo, because the slots take this value once and do not
@@ -413,7 +413,7 @@ namespace Thorlabs.MCM301.Plugin.Model
         {
             obj.PackageVersion = PackageVersion??string.Empty;
             obj.FirmwareVersion = FirmwareVersion;
-            obj.CPLDVersion = CPIDVersion;
+            obj.CPLDVersion = CPLDVersion;
             obj.LUTVersion = LUTVersion;
         }
 
@@ -464,7 +464,7 @@ namespace Thorlabs.MCM301.Plugin.Model
                             {
                                 SerialNumber = SerialNumber,
                                 FirmwareVersion = FirmwareVersion,
-                                CPLDVersion = CPIDVersion,
+                                CPLDVersion = CPLDVersion,
                                 LUTVersion = LUTVersion
                             });
                         }
