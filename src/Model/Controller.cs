@@ -271,12 +271,10 @@ namespace Thorlabs.MCM301.Plugin.Model
             lutVersionSource = new char[2];
             needToSaveEEPROM = false;
 
-            int hDeviceSerialNumber = hdl;
-
             EFSHWInfoStruct eFSHWInfo = default;
             // eFSAvaliable stays false if this call fails, which skips every EFS read and write
             // for this controller.
-            var result = MCM301CommandProvider.GetEFSHWInfo(hDeviceSerialNumber, ref eFSHWInfo);
+            var result = MCM301CommandProvider.GetEFSHWInfo(hdl, ref eFSHWInfo);
             if (result == 0)
             {
                 eFSAvaliable = eFSHWInfo.available == 1;
@@ -285,11 +283,11 @@ namespace Thorlabs.MCM301.Plugin.Model
             if (eFSAvaliable)
             {
                 EFSFileInfoStruct efsFileInfo = default;
-                result = MCM301CommandProvider.GetEFSFileInfo(hDeviceSerialNumber, UnitFile, ref efsFileInfo);
+                result = MCM301CommandProvider.GetEFSFileInfo(hdl, UnitFile, ref efsFileInfo);
                 if (result == 0 && efsFileInfo.exist != 0)
                 {
                     var unitInfo = new byte[2];
-                    result = MCM301CommandProvider.GetEFSFileData(hDeviceSerialNumber, UnitFile, 0, 2, unitInfo);
+                    result = MCM301CommandProvider.GetEFSFileData(hdl, UnitFile, 0, 2, unitInfo);
                     if (result == 0)
                     {
                         // A linear unit is accepted if it is any defined enum value. A rotation
@@ -309,11 +307,11 @@ namespace Thorlabs.MCM301.Plugin.Model
                 }
                 // efsFileInfo is reused here, so only a call that returns 0 is trusted for its
                 // exist field.
-                result = MCM301CommandProvider.GetEFSFileInfo(hDeviceSerialNumber, EEPROMSiginalFile, ref efsFileInfo);
+                result = MCM301CommandProvider.GetEFSFileInfo(hdl, EEPROMSiginalFile, ref efsFileInfo);
                 if (result == 0 && efsFileInfo.exist != 0)
                 {
                     var eepromInfo = new byte[1];
-                    result = MCM301CommandProvider.GetEFSFileData(hDeviceSerialNumber, EEPROMSiginalFile, 0, 1, eepromInfo);
+                    result = MCM301CommandProvider.GetEFSFileData(hdl, EEPROMSiginalFile, 0, 1, eepromInfo);
                     if (result == 0)
                     {
                         // Values other than 0 and 1 leave the flag false.
@@ -328,13 +326,13 @@ namespace Thorlabs.MCM301.Plugin.Model
                     }
                 }
 
-                result = MCM301CommandProvider.GetEFSFileInfo(hDeviceSerialNumber, LUTFile, ref efsFileInfo);
+                result = MCM301CommandProvider.GetEFSFileInfo(hdl, LUTFile, ref efsFileInfo);
                 if (result == 0 && efsFileInfo.exist != 0)
                 {
                     var lutInfo = new byte[2];
                     // The LUT version is two bytes at offset 68 of the LUT file. It stays 0.0 if
                     // the file is missing.
-                    result = MCM301CommandProvider.GetEFSFileData(hDeviceSerialNumber, LUTFile, 68, 2, lutInfo);
+                    result = MCM301CommandProvider.GetEFSFileData(hdl, LUTFile, 68, 2, lutInfo);
                     if (result == 0)
                     {
                         lutInfo.CopyTo(lutVersionSource, 0);
@@ -354,7 +352,7 @@ namespace Thorlabs.MCM301.Plugin.Model
             for (int i = 0; i < ports.Length; i++)
             {
                 StageParamsInfoStruct stageParam = default;
-                result = MCM301CommandProvider.GetStageParams(hDeviceSerialNumber, ports[i], ref stageParam);
+                result = MCM301CommandProvider.GetStageParams(hdl, ports[i], ref stageParam);
                 // Ports whose stage sets feature bit 6 start in the rotation unit. All others
                 // start in the linear unit.
                 if (result == 0 && (stageParam.feature_flags & (1 << 6)) != 0)
@@ -365,7 +363,7 @@ namespace Thorlabs.MCM301.Plugin.Model
 
             byte[] firmwareReadSource = new byte[3];
             byte[] cpldReadSource = new byte[2];
-            result = MCM301CommandProvider.GetHardwareInfo(hDeviceSerialNumber, firmwareReadSource, 3, cpldReadSource, 2);
+            result = MCM301CommandProvider.GetHardwareInfo(hdl, firmwareReadSource, 3, cpldReadSource, 2);
             if (result == 0)
             {
                 firmwareReadSource.CopyTo(firmwareVersionSource, 0);
@@ -397,7 +395,7 @@ namespace Thorlabs.MCM301.Plugin.Model
 
             // 0 means dim off, and it stays 0 if the read fails.
             byte tempDim = 0;//DIM OFF
-            result = MCM301CommandProvider.GetSystemDim(hDeviceSerialNumber, ref tempDim);
+            result = MCM301CommandProvider.GetSystemDim(hdl, ref tempDim);
             if (result == 0)
             {
                 Dim = tempDim;
@@ -625,10 +623,10 @@ namespace Thorlabs.MCM301.Plugin.Model
                     }
                     return tempResult;
                 }
-                // Only these two product ids with vendor 0x1313 are collected. Other devices
-                // return true without being added.
-                if ((joystickInfo.product_id == 0x2005 && joystickInfo.vendor_id == 0x1313)
-                    || (joystickInfo.product_id == 0x200d && joystickInfo.vendor_id == 0x1313))
+                // Only the two joystick models are collected. Other devices return true without
+                // being added.
+                if ((joystickInfo.product_id == Joystick.MCMK3_Product_ID && joystickInfo.vendor_id == Joystick.MCMK3_Vendor_ID)
+                    || (joystickInfo.product_id == Joystick.MCMJ1_Product_ID && joystickInfo.vendor_id == Joystick.MCMJ1_Vendor_ID))
                 {
                     Joystick joystick = new Joystick(joystickInfo.vendor_id, joystickInfo.product_id, joystickInfo.input_control_count, joystickInfo.output_control_count, port);
                     for (int i = 0; i < joystickInfo.input_control_count; i++)

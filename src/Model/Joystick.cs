@@ -153,13 +153,11 @@ namespace Thorlabs.MCM301.Plugin.Model
                     }
                 }
 
-                // MCMK3_Vendor_ID has the same value as MCMJ1_Vendor_ID, so these defaults pass
-                // the vendor check on the next CheckJoystick.
                 joystickInputControls = new JoystickInputControl[5];
                 // Input control
                 for (byte i = 0; i < 5; i++)
                 {
-                    joystickInputControls[i] = new JoystickInputControl(port, i, MCMK3_Vendor_ID, MCMJ1_Product_ID, (byte)(Math.Pow(2, port)), 0, 0x00000000, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00000000, 0);
+                    joystickInputControls[i] = new JoystickInputControl(port, i, MCMJ1_Vendor_ID, MCMJ1_Product_ID, (byte)(Math.Pow(2, port)), 0, 0x00000000, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00000000, 0);
                 }
 
                 // Input control
@@ -182,7 +180,7 @@ namespace Thorlabs.MCM301.Plugin.Model
                 joystickOutputControls = new JoystickOutputControl[2];
                 for (byte i = 0; i < 2; i++)
                 {
-                    joystickOutputControls[i] = new JoystickOutputControl(port, i, 0x08, MCMK3_Vendor_ID, MCMJ1_Product_ID, 0x00, 0x02, 0x03, 0x04, 0x00, 0x00, 0x00, 0x00);
+                    joystickOutputControls[i] = new JoystickOutputControl(port, i, 0x08, MCMJ1_Vendor_ID, MCMJ1_Product_ID, 0x00, 0x02, 0x03, 0x04, 0x00, 0x00, 0x00, 0x00);
                 }
                 // These values match the slots of inputs 0/2 and 1/3 set above.
                 joystickOutputControls[0].SourceSlot = 0x10;
