@@ -25,7 +25,7 @@ namespace Thorlabs.MCM301.Plugin.Model
         /// </summary>
         protected override void Adapt(IRegion region, ControlDevicePanel regionTarget)
         {
-            ((INotifyCollectionChanged) region.Views).CollectionChanged +=
+            region.Views.CollectionChanged +=
                 (i, e) =>
                 {
                     if (e.Action == NotifyCollectionChangedAction.Add)
@@ -74,7 +74,7 @@ namespace Thorlabs.MCM301.Plugin.Model
                         }
                         // The view's DataContext is the Controller, so its Destroy runs here and
                         // unsubscribes its events.
-                        removeList.ForEach((s =>
+                        removeList.ForEach(s =>
                         {
                             regionTarget.Children.Remove(s);
                             if (s is IDestructible destructible)
@@ -87,7 +87,7 @@ namespace Thorlabs.MCM301.Plugin.Model
                                 dataContextDestructible.Destroy();
                             }
  
-                        }));
+                        });
                     }
                 };
         }

@@ -420,7 +420,7 @@ namespace Thorlabs.MCM301.Plugin.Model
                     // 49.6 becomes 50. It starts as the old ratio, so the old ratio is kept if the
                     // read leaves it alone. No change notification is raised here;
                     // JogOKCommandExecute resyncs the Temp copy instead.
-                    MCM301CommandProvider.SetSpeedLimit(this.hdl, this.slotID, SpeedChannel.jogging_movement, (double)value);
+                    MCM301CommandProvider.SetSpeedLimit(this.hdl, this.slotID, SpeedChannel.jogging_movement, value);
                     MCM301CommandProvider.GetSpeedLimit(this.hdl, this.slotID, SpeedChannel.jogging_movement, ref preJogRation);
                     this.jogVelocityRation = (byte)(Math.Round(preJogRation));
                 }
@@ -462,7 +462,7 @@ namespace Thorlabs.MCM301.Plugin.Model
                     double preMoveRation = this.moveVelocityRation;
                     // This uses the same write-then-read-back as the jog ratio, but for absolute
                     // moves.
-                    MCM301CommandProvider.SetSpeedLimit(this.hdl, this.slotID, SpeedChannel.absolute_movement, (double)value);
+                    MCM301CommandProvider.SetSpeedLimit(this.hdl, this.slotID, SpeedChannel.absolute_movement, value);
                     MCM301CommandProvider.GetSpeedLimit(this.hdl, this.slotID, SpeedChannel.absolute_movement, ref preMoveRation);
                     this.moveVelocityRation = (byte)(Math.Round(preMoveRation));
                 }
@@ -601,8 +601,7 @@ namespace Thorlabs.MCM301.Plugin.Model
         {
             get
             {
-                double currentPosition = Converter(this.encoderCount, this.EncoderTypeUnit, units); 
-                return currentPosition;
+                return Converter(this.encoderCount, this.EncoderTypeUnit, units);
             }
         }
 
@@ -1017,11 +1016,11 @@ namespace Thorlabs.MCM301.Plugin.Model
                 {
                     int i_unit_diff = Math.Abs(targetUnit - srcUnit);
 
-                    if ((int)(targetUnit - srcUnit) == 0)
+                    if (targetUnit - srcUnit == 0)
                     {
                         return src;
                     }
-                    else if ((int)(targetUnit - srcUnit) > 0)
+                    else if (targetUnit - srcUnit > 0)
                     {
                         result = src;
                         for (int i = 0; i < i_unit_diff; i++)

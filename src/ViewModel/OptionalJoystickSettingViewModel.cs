@@ -193,7 +193,7 @@ namespace Thorlabs.MCM301.Plugin.ViewModel
                 // No selection and the None entry both encode as 0.
                 if (subjoystick.DestinationSlot == null||subjoystick.DestinationSlot.SlotID==0)
                 {
-                    subjoystick.JoystickInputControl.DestinationSlot = (byte)0;
+                    subjoystick.JoystickInputControl.DestinationSlot = 0;
                 }
                 else
                 {
