@@ -72,13 +72,13 @@ namespace Thorlabs.MCM301.Plugin.Model
         /// Array elements start null. CheckJoystick reads every element, so fill both arrays before
         /// calling it.
         /// </summary>
-        public Joystick(ushort vendor_id, ushort product_id, byte input_port_count, byte output_port_count, byte port)
+        public Joystick(ushort vendor_id, ushort product_id, byte input_control_count, byte output_control_count, byte port)
         {
             this.vendor_id = vendor_id;
             this.product_id = product_id;
 
-            joystickInputControls = new JoystickInputControl[input_port_count];
-            joystickOutputControls = new JoystickOutputControl[output_port_count];
+            joystickInputControls = new JoystickInputControl[input_control_count];
+            joystickOutputControls = new JoystickOutputControl[output_control_count];
             this.port = port;
             PackInputControlsDic = new Dictionary<JoystickInputControl, List<JoystickControl>>();
         }

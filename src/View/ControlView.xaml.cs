@@ -38,17 +38,17 @@ namespace Thorlabs.MCM301.Plugin.View
             DoDestory(s3);
         }
 
-        private void DoDestory(FrameworkElement u1)
+        private void DoDestory(FrameworkElement slotView)
         {
             // Tear down both the slot view and its view model.
-            if (u1 is IDestructible d1)
+            if (slotView is IDestructible destructibleView)
             {
-                d1.Destroy();
+                destructibleView.Destroy();
             }
 
-            if (u1.DataContext is IDestructible d2)
+            if (slotView.DataContext is IDestructible destructibleSlot)
             {
-                d2.Destroy();
+                destructibleSlot.Destroy();
             }
         }
     }

@@ -146,7 +146,7 @@ namespace Thorlabs.MCM301.Plugin.View
         /// The keys are "True" and "False", the same strings bool.ToString() returns. Each call
         /// builds its own dictionaries and brushes for the one indicator passed.
         /// </summary>
-        private void SetWarningIdcTheme(DependencyObject name)
+        private void SetWarningIdcTheme(DependencyObject indicator)
         {
             Dictionary<int, Dictionary<string, Brush>> dic = new Dictionary<int, Dictionary<string, Brush>>();
             Dictionary<string, Brush> themeLight = new Dictionary<string, Brush>();
@@ -161,13 +161,13 @@ namespace Thorlabs.MCM301.Plugin.View
             Brush controlColor = "#FFFFA500".ConvertToBrush();
             themeLight[bool.TrueString] = themeDark[bool.TrueString] = controlColor;
 
-            ThemeColorControlManager.SetThemeColorDic(name, dic);
+            ThemeColorControlManager.SetThemeColorDic(indicator, dic);
         }
 
         /// <summary>
         /// Same key scheme as the warning indicators, with a different brush for "True".
         /// </summary>
-        private void SetErrorIdcTheme(DependencyObject name)
+        private void SetErrorIdcTheme(DependencyObject indicator)
         {
             Dictionary<int, Dictionary<string, Brush>> dic = new Dictionary<int, Dictionary<string, Brush>>();
             Dictionary<string, Brush> themeLight = new Dictionary<string, Brush>();
@@ -181,7 +181,7 @@ namespace Thorlabs.MCM301.Plugin.View
 
             Brush controlColor = "#FFE31B23".ConvertToBrush();
             themeLight[bool.TrueString] = themeDark[bool.TrueString] = controlColor;
-            ThemeColorControlManager.SetThemeColorDic(name, dic);
+            ThemeColorControlManager.SetThemeColorDic(indicator, dic);
         }
 
         /// <summary>
